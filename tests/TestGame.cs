@@ -1,0 +1,74 @@
+// Runs the plug-in the way the game loads it: one plug-in object for the whole test run (Harmony
+// patches once per process), a fresh data folder, default settings and a freshly loaded scene per test.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Configuration;
+using SaveManager;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using Object = UnityEngine.Object;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+internal static class TestGame
+{
+    static Plugin _plugin;
+
+    public static string Data => Application.persistentDataPath;
+
+    /// <summary>Boots the given scene ("MainMenu" or "SampleScene") over an empty data folder.</summary>
+    public static void Start(string scene, bool courseDone = true)
+    {
+        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "sm-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Data);
+        if (_plugin == null)
+        {
+            var go = new GameObject("BepInEx_Manager");
+            Object.DontDestroyOnLoad(go);
+            _plugin = go.AddComponent<Plugin>();
+        }
+        foreach (var f in typeof(Plugin).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
+            if (f.GetValue(null) is ConfigEntryBase e) e.BoxedValue = e.DefaultValue;
+        PlayerPrefs.SetInt("didbasiccourse", courseDone ? 1 : 0);
+        SaveSystem.loadedRun = false;
+        PauseHandler.paused = false;
+        EngineLoop.Boot(scene);
+        Frames(3);
+    }
+
+    public static void Frames(int n)
+    {
+        for (int i = 0; i < n; i++) EngineLoop.Frame();
+    }
+
+    public static void Press(KeyCode key)
+    {
+        Input.Press(key);
+        Frames(2);
+    }
+
+    /// <summary>Slot folders under the slot root, by name.</summary>
+    public static string[] Slots() =>
+        Directory.Exists(Paths.SlotRoot) ? Directory.GetDirectories(Paths.SlotRoot).Select(Path.GetFileName).Where(n => n[0] != '_').ToArray() : new string[0];
+
+    static GameObject[] Live() =>
+        EngineLoop.RootObjects.SelectMany(r => r.GetComponentsInChildren<Transform>(true)).Select(t => t.gameObject)
+            .Where(g => g.activeInHierarchy).ToArray();
+
+    /// <summary>Every visible text, in tree order.</summary>
+    public static string[] Texts() =>
+        Live().Select(g => g.GetComponent<TextMeshProUGUI>()).Where(t => t != null).Select(t => t.text).Where(t => !string.IsNullOrEmpty(t)).ToArray();
+
+    /// <summary>Clicks the first visible button whose own text contains the given text.</summary>
+    public static void Click(string text)
+    {
+        var button = Live().Select(g => g.GetComponent<Button>())
+            .First(b => b != null && b.GetComponentsInChildren<TextMeshProUGUI>(true).Any(t => t.text != null && t.text.Contains(text)));
+        button.onClick.Invoke();
+        Frames(2);
+    }
+}
