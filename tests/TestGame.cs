@@ -36,6 +36,8 @@ internal static class TestGame
         PlayerPrefs.SetInt("didbasiccourse", courseDone ? 1 : 0);
         SaveSystem.loadedRun = false;
         PauseHandler.paused = false;
+        SteamManager.disableAchievements = false;
+        TutorialHandler.nextCourse = null;
         EngineLoop.Boot(scene);
         Frames(3);
     }
@@ -49,6 +51,37 @@ internal static class TestGame
     {
         Input.Press(key);
         Frames(2);
+    }
+
+    /// <summary>Runs frames with the terminal captured and returns what was printed.</summary>
+    public static string Capture(Action act)
+    {
+        var old = System.Console.Out;
+        var sw = new StringWriter();
+        System.Console.SetOut(sw);
+        try { act(); Frames(2); }
+        finally { System.Console.SetOut(old); }
+        return sw.ToString();
+    }
+
+    /// <summary>Types a line into the game's console and returns what was printed.</summary>
+    public static string Console(string line) => Capture(() => ConsoleScript.instance.RunCommand(line));
+
+    /// <summary>Lets the given unscaled seconds pass.</summary>
+    public static void Wait(float seconds) => Frames((int)Math.Ceiling(seconds / EngineLoop.FrameSeconds));
+
+    /// <summary>The game's save bytes as JSON, and back.</summary>
+    public static Newtonsoft.Json.Linq.JObject Json(byte[] save) => Newtonsoft.Json.Linq.JObject.Parse(SaveSystem.Unzip(save));
+
+    public static byte[] Zip(Newtonsoft.Json.Linq.JObject json)
+    {
+        var ms = new MemoryStream();
+        using (var gz = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionMode.Compress))
+        {
+            var bytes = System.Text.Encoding.UTF8.GetBytes(json.ToString());
+            gz.Write(bytes, 0, bytes.Length);
+        }
+        return ms.ToArray();
     }
 
     /// <summary>Slot folders under the slot root, by name.</summary>
