@@ -67,6 +67,10 @@ internal static class TestGame
     /// <summary>Types a line into the game's console and returns what was printed.</summary>
     public static string Console(string line) => Capture(() => ConsoleScript.instance.RunCommand(line));
 
+    /// <summary>The generated terrain of the running world.</summary>
+    public static int[,] Terrain() =>
+        (int[,])typeof(WorldGeneration).GetField("worldBlocks", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(WorldGeneration.world);
+
     /// <summary>Lets the given unscaled seconds pass.</summary>
     public static void Wait(float seconds) => Frames((int)Math.Ceiling(seconds / EngineLoop.FrameSeconds));
 

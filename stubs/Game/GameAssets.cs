@@ -126,9 +126,6 @@ public static class GameAssets
         var cam = new GameObject("Camera").AddComponent<PlayerCamera>();
         cam.body = new GameObject("Body", typeof(Rigidbody2D)).AddComponent<Body>();
         cam.body.rb = cam.body.GetComponent<Rigidbody2D>();
-        new GameObject("Mine", typeof(MineScript));
-        new GameObject("Canister", typeof(WaterContainerItem));
-        new GameObject("Pump", typeof(LifepodPump));
         new GameObject("Generator", typeof(WorldGeneration));
 
         var canvas = Node("GameCanvas", null, 1920, 1080);

@@ -28,6 +28,7 @@ public class PlayerCamera : MonoBehaviour
     public void ToMainMenu()
     {
         Time.timeScale = 1f;
+        PauseHandler.paused = false;
         SceneManager.LoadScene("MainMenu");
     }
 

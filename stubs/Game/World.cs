@@ -1,6 +1,6 @@
 // Stand-in for the game's world classes: WorldGeneration runs its stage coroutines to build a small
-// terrain grid from UnityEngine.Random (so a seed gives a map), FluidManager holds and settles a fluid grid,
-// and MineScript, WaterContainerItem and LifepodPump are the entities whose behaviour the plug-in pauses.
+// terrain grid from UnityEngine.Random (so a seed gives a map) and to place the entities, FluidManager
+// holds and settles a fluid grid, and MineScript, WaterContainerItem and LifepodPump are the entities whose behaviour the plug-in pauses.
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -115,12 +115,16 @@ public class WorldGeneration : MonoBehaviour
             if (!IsSolid(x, y)) fluid[x, y] = (byte)Random.Range(1, 256);
         }
         FluidManager.main.fluid = fluid;
+        new GameObject("Mine", typeof(MineScript));
+        new GameObject("Canister", typeof(WaterContainerItem));
+        new GameObject("Pump", typeof(LifepodPump));
         yield return null;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     IEnumerator FinishWorldGeneration()
     {
+        yield return null;
         generatingWorld = false;
         SaveSystem.TryLoadGame();
         Debug.Log("[game] world ready: depth " + biomeDepth + ", background " + background);
