@@ -8,6 +8,7 @@ using BepInEx.Configuration;
 using SaveManager;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -38,6 +39,9 @@ internal static class TestGame
         PauseHandler.paused = false;
         SteamManager.disableAchievements = false;
         TutorialHandler.nextCourse = null;
+        Locale.currentLangName = "English";
+        Application.systemLanguage = SystemLanguage.English;
+        Lang.Invalidate();
         EngineLoop.Boot(scene);
         Frames(3);
     }
@@ -100,12 +104,39 @@ internal static class TestGame
     public static string[] Texts() =>
         Live().Select(g => g.GetComponent<TextMeshProUGUI>()).Where(t => t != null).Select(t => t.text).Where(t => !string.IsNullOrEmpty(t)).ToArray();
 
-    /// <summary>Clicks the first visible button whose own text contains the given text.</summary>
+    static string TextOf(GameObject g) =>
+        string.Join(" ", g.GetComponentsInChildren<TextMeshProUGUI>(false).Select(t => t.text).Where(t => !string.IsNullOrEmpty(t)));
+
+    /// <summary>A clickable's label: its own texts, else its tooltip, else the texts of the row it stands in.</summary>
+    static string Label(GameObject g) =>
+        TextOf(g).Length > 0 ? TextOf(g) : g.GetComponent<UITooltip>()?.tipName ?? TextOf(g.transform.parent.gameObject);
+
+    /// <summary>The visible object of the given name, or null.</summary>
+    public static GameObject Find(string name) => Live().FirstOrDefault(g => g.name == name);
+
+    /// <summary>Clicks as a player does the visible button, row or toggle showing the text (an icon its tooltip, a
+    /// toggle its row's label), the shortest text first and, of equal ones, the one drawn on top.</summary>
     public static void Click(string text)
     {
-        var button = Live().Select(g => g.GetComponent<Button>())
-            .First(b => b != null && b.GetComponentsInChildren<TextMeshProUGUI>(true).Any(t => t.text != null && t.text.Contains(text)));
-        button.onClick.Invoke();
+        var target = Live().Where(g => g.GetComponent<IPointerClickHandler>() is MonoBehaviour m && m.enabled)
+            .Select((g, drawn) => (g, drawn, label: Label(g)))
+            .Where(x => x.label.Contains(text)).OrderBy(x => x.label.Length).ThenByDescending(x => x.drawn).First().g;
+        var e = new PointerEventData();
+        foreach (var h in target.GetComponentsInChildren<MonoBehaviour>(true).Where(m => m.gameObject == target))
+        {
+            (h as IPointerDownHandler)?.OnPointerDown(e);
+            (h as IPointerClickHandler)?.OnPointerClick(e);
+        }
+        Frames(2);
+    }
+
+    /// <summary>Types into the visible input of the row labelled with the given text and ends the edit.</summary>
+    public static void Type(string label, string text)
+    {
+        var input = Live().Select(g => g.GetComponent<TMP_InputField>())
+            .First(i => i != null && TextOf(i.transform.parent.gameObject).Contains(label));
+        input.text = text;
+        input.onEndEdit.Invoke(input.text);
         Frames(2);
     }
 }

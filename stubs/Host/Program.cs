@@ -13,7 +13,7 @@ using Object = UnityEngine.Object;
 
 static class Program
 {
-    const string Usage = "commands: key <F5|F8|F9|Escape|...> | click <text> | type <text> | console <line> | frames <n> | wait <seconds> | pref <key> <int> | show | quit";
+    const string Usage = "commands: key <F5|F8|F9|Escape|...> | click <text> | type <text> | console <line> | frames <n> | wait <seconds> | pref <key> <int> | gamelang <name> | syslang <language> | show | quit";
     static TMP_InputField _focused;
 
     static int Main(string[] args)
@@ -46,6 +46,8 @@ static class Program
                 case "console" when ConsoleScript.instance != null: ConsoleScript.instance.RunCommand(arg); Frames(2); break;
                 case "frames" when int.TryParse(arg, out int n): Frames(n); break;
                 case "wait" when float.TryParse(arg, out float s): Frames((int)Math.Ceiling(s / EngineLoop.FrameSeconds)); break;
+                case "gamelang": Locale.currentLangName = arg; Frames(2); break;
+                case "syslang" when Enum.TryParse(arg, true, out SystemLanguage sys): Application.systemLanguage = sys; Frames(2); break;
                 case "pref" when arg.Split(' ') is [var k, var v] && int.TryParse(v, out int iv): PlayerPrefs.SetInt(k, iv); break;
                 default: Console.WriteLine(Usage); break;
             }
@@ -79,12 +81,14 @@ static class Program
     static bool Clickable(GameObject g) =>
         g.GetComponent<IPointerClickHandler>() is MonoBehaviour m && m.enabled || g.GetComponent<TMP_InputField>() != null;
 
-    /// <summary>Clicks the visible button, toggle, row or input whose label holds the text, the shortest label first.</summary>
+    /// <summary>Clicks the visible button, toggle, row or input whose label is the text, else holds it, the shortest
+    /// label first, and of equal ones the one drawn last (on top).</summary>
     static void Click(string text)
     {
-        var target = Visible().Where(Clickable).Select(g => (g, label: Label(g)))
+        var target = Visible().Where(Clickable).Select((g, drawn) => (g, drawn, label: Label(g)))
             .Where(x => x.label.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
-            .OrderBy(x => x.label.Length).Select(x => x.g).FirstOrDefault();
+            .OrderBy(x => !x.label.Trim().Equals(text, StringComparison.OrdinalIgnoreCase)).ThenBy(x => x.label.Length)
+            .ThenByDescending(x => x.drawn).Select(x => x.g).FirstOrDefault();
         if (target == null) { Console.WriteLine("nothing visible to click holds \"" + text + "\""); return; }
         var input = target.GetComponent<TMP_InputField>();
         if (input != null) { _focused = input; Console.WriteLine("focused input"); return; }
