@@ -108,8 +108,11 @@ internal static class TestGame
         string.Join(" ", g.GetComponentsInChildren<TextMeshProUGUI>(false).Select(t => t.text).Where(t => !string.IsNullOrEmpty(t)));
 
     /// <summary>A clickable's label: its own texts, else its tooltip, else the texts of the row it stands in.</summary>
-    static string Label(GameObject g) =>
-        TextOf(g).Length > 0 ? TextOf(g) : g.GetComponent<UITooltip>()?.tipName ?? TextOf(g.transform.parent.gameObject);
+    static string Label(GameObject g)
+    {
+        string own = TextOf(g);
+        return own.Length > 0 ? own : g.GetComponent<UITooltip>()?.tipName ?? TextOf(g.transform.parent.gameObject);
+    }
 
     /// <summary>The visible object of the given name, or null.</summary>
     public static GameObject Find(string name) => Live().FirstOrDefault(g => g.name == name);
