@@ -579,11 +579,9 @@ namespace SaveManager
                 IndependentSeedSystem.BeginNewRun();
                 return;
             }
-            // A typed or restored seed is kept as is, and this branch also skips the
-            // UnityEngine.Random call below.
-            if (IndependentSeedSystem.HasPendingFreshSeed || IndependentSeedSystem.ShouldRestoreNextStart)
-                return;
-            IndependentSeedSystem.BeginNewRun();
+            // A typed or restored seed is kept as is and seeds UnityEngine.Random below.
+            if (!IndependentSeedSystem.HasPendingFreshSeed && !IndependentSeedSystem.ShouldRestoreNextStart)
+                IndependentSeedSystem.BeginNewRun();
             // QoL already seeds its own state before vanilla Start. Do not pre-create a
             // qol-like SaveManager seed, and never override it with UnityEngine.Random.
             if (IndependentSeedSystem.UseQoLProvider) return;

@@ -145,7 +145,7 @@ namespace SaveManager
             // Traditional markers are checked first, because names like 繁體中文 also contain 中 and
             // zh-tw contains zh, either of which would select Simplified. Matching is by
             // substring, so the first rule that fits wins.
-            if (Has(n, "繁體") || Has(n, "繁体") || Has(n, "Traditional") || Has(n, "zh-tw") || Has(n, "zh-hk") || Has(n, "zh_hk"))
+            if (Has(n, "繁體") || Has(n, "繁体") || Has(n, "Traditional") || Has(n, "zh-tw") || Has(n, "zh_tw") || Has(n, "zh-hk") || Has(n, "zh_hk"))
                 return LangId.ZhHant;
             if (n.IndexOf('中') >= 0 || Has(n, "zh") || Has(n, "Chinese") || Has(n, "Mandarin") || Has(n, "漢") || Has(n, "汉")) return LangId.ZhHans;
             if (Has(n, "English")) return LangId.En;

@@ -553,7 +553,7 @@ internal static class SavePage
         {
             Bind(goOpt, Lang.T("设置"), () => { _screen = Screen.Options; Rebuild(); }, SoftText);
             var rect = goOpt.GetComponent<RectTransform>();
-            if (rect != null) rect.anchoredPosition = new Vector2(rect.anchoredPosition.x, -(_pageHeight - 27f));  // 钉在列底部
+            if (rect != null && y + 8f <= _pageHeight - 46f) rect.anchoredPosition = new Vector2(rect.anchoredPosition.x, -(_pageHeight - 27f));  // 钉在列底部（行超过一页时留在最后一行之下）
         }
         // Content is at least one page tall, so the pinned settings button is always inside the
         // scrollable area.

@@ -104,6 +104,14 @@ public class LoadJobTests
         Assert.False(PreRunScript.instance.loadButton.interactable);
     }
 
+    /// <summary>The game's own random stream was seeded with the seed when generation started.</summary>
+    static void AssertRandomSeededWith(int seed)
+    {
+        float drawn = Random.value;
+        Random.InitState(seed);
+        Assert.Equal(Random.value, drawn);
+    }
+
     [Fact]
     public void SeedsGiveTheSameTerrainAndLoadsRegenerateIt()
     {
@@ -111,6 +119,7 @@ public class LoadJobTests
         Assert.Contains("12345", TestGame.Console("csseed 12345"));
         EngineLoop.Boot("SampleScene");
         TestGame.Wait(2);
+        AssertRandomSeededWith(12345);
         var seeded = TestGame.Terrain();
         Assert.Contains("12345", TestGame.Console("csseed"));
         TestGame.Console("cssave s");
@@ -130,6 +139,7 @@ public class LoadJobTests
         TestGame.Console("csload s");
         TestGame.Wait(5);
         Assert.Equal(seeded, TestGame.Terrain());
+        AssertRandomSeededWith(12345);
     }
 
     [Fact]

@@ -94,6 +94,11 @@ public class ScreenTests
         OpenWindow();
         TestGame.Click("a Layer");
         Assert.Contains("▶ a", string.Join("|", TestGame.Texts()));
+        // The left rows now pass one page: the settings button stays below the last of them.
+        var rows = Object.FindObjectsOfType<TMPro.TextMeshProUGUI>().Where(t => t.text == "Settings" || t.text == "Delete this slot")
+            .Select(t => (RectTransform)t.transform.parent).OrderBy(r => r.anchoredPosition.y).ToArray();
+        Assert.Equal(2, rows.Length);
+        Assert.True(rows[1].anchoredPosition.y - rows[0].anchoredPosition.y >= rows[0].sizeDelta.y, "settings button overlaps the slot actions");
 
         Assert.Contains("Rolled back: a", TestGame.Capture(() => TestGame.Click("Restore previous")));
         Assert.Equal(first, File.ReadAllBytes(SaveProbe.SlotSavePath("a")));
