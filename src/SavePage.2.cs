@@ -403,7 +403,7 @@ namespace SaveManager
                 Bind(settingsGo, Lang.T("设置", "Settings"), () => { _screen = Screen.Options; Rebuild(); },
                     new Color(0.86f, 0.9f, 0.98f, 1f), true);
                 RectTransform srt = settingsGo.GetComponent<RectTransform>();
-                if (srt != null) srt.anchoredPosition = new Vector2(srt.anchoredPosition.x, -(_pageHeight - 27f));
+                if (srt != null && y + 8f <= _pageHeight - 46f) srt.anchoredPosition = new Vector2(srt.anchoredPosition.x, -(_pageHeight - 27f));
             }
             _leftContent.sizeDelta = new Vector2(_leftContent.sizeDelta.x, Mathf.Max(ly + 8f, _pageHeight));
         }
