@@ -32,8 +32,8 @@ namespace SaveManager
             // 兼容模式/关闭时直接放行，保持原版地图
             if (result == null || !IndependentSeedSystem.ShouldSeedTerrain || IndependentSeedSystem.UseQoLProvider) return;
             IndependentSeedSystem.EnsureForGeneration();
-            int salt = IndependentSeedSystem.CurrentLayerSeed() + stageSalt;
-            result = SeededCoroutine(result, salt);
+            int seed = IndependentSeedSystem.CurrentLayerSeed() + stageSalt;
+            result = SeededCoroutine(result, seed);
         }
 
         /// <summary>

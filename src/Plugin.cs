@@ -370,7 +370,7 @@ namespace SaveManager
             // 这种情况 → 绕过原版拦截直连铺档读。
             if (PlayerPrefs.GetInt("didbasiccourse") == 0)
             {
-                if ((CfgBypassGate == null || !CfgBypassGate.Value))
+                if (CfgBypassGate == null || !CfgBypassGate.Value)
                 {
                     SaveStateBridge.CancelPendingRestore();
                     Ui.Notify(Lang.T("原版要求先做完基础教程才能读档（BypassTutorialGate 可关掉这条限制）"));
@@ -451,10 +451,10 @@ namespace SaveManager
             var t = typeof(PreRunScript);
             try
             {
-                var saved = t.GetField("savedCharacter", BindingFlags.Instance | BindingFlags.NonPublic);  // NonPublic
+                var saved = t.GetField("savedCharacter", BindingFlags.Instance | BindingFlags.NonPublic);
                 var charSel = t.GetField("characterSelected", BindingFlags.Public | BindingFlags.Static);
                 if (saved != null && charSel != null) charSel.SetValue(null, saved.GetValue(pre));
-                var startedLoading = t.GetField("startedLoading", BindingFlags.Instance | BindingFlags.NonPublic);  // NonPublic
+                var startedLoading = t.GetField("startedLoading", BindingFlags.Instance | BindingFlags.NonPublic);
                 if (startedLoading != null) startedLoading.SetValue(pre, true);
                 if (pre.tutorialWarning != null) pre.tutorialWarning.SetActive(false);
                 if (pre.runSettingsScreen != null) pre.runSettingsScreen.SetActive(false);
@@ -476,9 +476,9 @@ namespace SaveManager
             float t = 0f;
             while (t < 6f)
             {
-                bool done = false;
-                try { done = GlobalDark.main != null && GlobalDark.main.IsDarkening(); } catch { }
-                if (!done) break;
+                bool darkening = false;
+                try { darkening = GlobalDark.main != null && GlobalDark.main.IsDarkening(); } catch { }
+                if (!darkening) break;
                 t += Time.unscaledDeltaTime;
                 yield return null;
             }

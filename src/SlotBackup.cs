@@ -77,15 +77,15 @@ namespace SaveManager
                 string stage = null;
                 try
                 {
-                    string d = Paths.SlotDir(slotName);
-                    string b = Paths.SlotBackup(slotName);
-                    if (!Directory.Exists(b)) { error = Lang.T("这个槽没有上一档备份"); return false; }
+                    string slotDir = Paths.SlotDir(slotName);
+                    string backupDir = Paths.SlotBackup(slotName);
+                    if (!Directory.Exists(backupDir)) { error = Lang.T("这个槽没有上一档备份"); return false; }
 
-                    FsUtil.EnsureTree(d);
-                    string srcSave = Path.Combine(b, "save.sv");
+                    FsUtil.EnsureTree(slotDir);
+                    string srcSave = Path.Combine(backupDir, "save.sv");
                     // A backup taken from a slot that only had mp/save.sv can still be restored;
                     // that file becomes the root save.
-                    if (!File.Exists(srcSave)) srcSave = Path.Combine(b, "mp", "save.sv");
+                    if (!File.Exists(srcSave)) srcSave = Path.Combine(backupDir, "mp", "save.sv");
                     byte[] saveBytes = FsUtil.ReadFile(srcSave);
 
                     List<string> missing;
@@ -95,11 +95,11 @@ namespace SaveManager
                     if (!SlotRepair.Validate(saveBytes, out missing, out err))
                         throw new IOException("备份验证失败：" + err);
 
-                    stage = FsUtil.TempSibling(d, "restore_stage");
+                    stage = FsUtil.TempSibling(slotDir, "restore_stage");
                     // Starting from a copy of the current slot carries over entries that are not
                     // restored below, such as the backup folder. The four restored entries are
                     // then cleared so stale ones cannot mix with the backup's.
-                    FsUtil.CopyDir(d, stage);
+                    FsUtil.CopyDir(slotDir, stage);
                     string stageSave = Path.Combine(stage, "save.sv");
                     string stageMp = Path.Combine(stage, "mp");
                     string stageMeta = Path.Combine(stage, "meta.json");
@@ -112,14 +112,14 @@ namespace SaveManager
                     // meta.json and state.json are copied only if the backup has them; without
                     // meta.json, SlotStore.List falls back to a summary read from save.sv.
                     FsUtil.WriteFile(stageSave, saveBytes);
-                    string backupMp = Path.Combine(b, "mp");
+                    string backupMp = Path.Combine(backupDir, "mp");
                     if (Directory.Exists(backupMp))
                         FsUtil.CopyDir(backupMp, stageMp);
-                    if (File.Exists(Path.Combine(b, "meta.json")))
-                        File.Copy(Path.Combine(b, "meta.json"), stageMeta);
-                    string stateFile = Path.Combine(b, "state.json");
+                    if (File.Exists(Path.Combine(backupDir, "meta.json")))
+                        File.Copy(Path.Combine(backupDir, "meta.json"), stageMeta);
+                    string stateFile = Path.Combine(backupDir, "state.json");
                     if (File.Exists(stateFile)) File.Copy(stateFile, stageState);
-                    FsUtil.ReplaceDirectory(stage, d);
+                    FsUtil.ReplaceDirectory(stage, slotDir);
                     // Cleared after the swap so the finally block does not delete the stage path
                     // once it has been handed over.
                     stage = null;

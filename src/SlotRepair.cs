@@ -51,12 +51,12 @@ namespace SaveManager
             {
                 if (bytes == null || bytes.Length == 0) { error = "save.sv 为空"; return false; }
 
-                var garbageCan = JObject.Parse(SaveSystem.Unzip(bytes));
+                var save = JObject.Parse(SaveSystem.Unzip(bytes));
                 foreach (string field in RequiredFields)
                 {
                     // A field present with JSON null is a JValue, not C# null, so it passes this
                     // check and fails a later type check.
-                    if (garbageCan[field] == null) missing.Add(field);
+                    if (save[field] == null) missing.Add(field);
                 }
 
                 if (missing.Count > 0)
@@ -71,7 +71,7 @@ namespace SaveManager
                 {
                     // Indexing cannot return null here because every required field was proven
                     // present above.
-                    if (garbageCan[field].Type != JTokenType.Object)
+                    if (save[field].Type != JTokenType.Object)
                     {
                         error = "字段 " + field + " 类型错误（期望对象）";
                         return false;
@@ -79,7 +79,7 @@ namespace SaveManager
                 }
                 foreach (string field in arrayFields)
                 {
-                    if (garbageCan[field].Type != JTokenType.Array)
+                    if (save[field].Type != JTokenType.Array)
                     {
                         error = "字段 " + field + " 类型错误（期望数组）";
                         return false;
@@ -87,15 +87,15 @@ namespace SaveManager
                 }
                 // savedRecipeData is already known to be an object, so its nested saved entry can
                 // be indexed.
-                if (garbageCan["savedRecipeData"]["saved"] == null ||
-                    garbageCan["savedRecipeData"]["saved"].Type != JTokenType.Array)
+                if (save["savedRecipeData"]["saved"] == null ||
+                    save["savedRecipeData"]["saved"].Type != JTokenType.Array)
                 {
                     error = "字段 savedRecipeData.saved 缺失或类型错误";
                     return false;
                 }
                 foreach (string field in new[] { "isMercRun", "cheatedSave" })
                 {
-                    if (garbageCan[field].Type != JTokenType.Boolean)
+                    if (save[field].Type != JTokenType.Boolean)
                     {
                         error = "字段 " + field + " 类型错误（期望布尔）";
                         return false;
@@ -105,7 +105,7 @@ namespace SaveManager
                     "caloriesConsumed", "character" };
                 foreach (string field in intFields)
                 {
-                    if (garbageCan[field].Type != JTokenType.Integer)
+                    if (save[field].Type != JTokenType.Integer)
                     {
                         error = "字段 " + field + " 类型错误（期望整数）";
                         return false;
@@ -113,7 +113,7 @@ namespace SaveManager
                     // A JSON integer may exceed 32 bits. For example, cId 3000000000 parses as a
                     // long but is above int.MaxValue and fails, and a value too large even for
                     // long fails TryParse.
-                    if (!long.TryParse(garbageCan[field].ToString(), System.Globalization.NumberStyles.Integer,
+                    if (!long.TryParse(save[field].ToString(), System.Globalization.NumberStyles.Integer,
                             System.Globalization.CultureInfo.InvariantCulture, out long intValue)
                         || intValue < int.MinValue || intValue > int.MaxValue)
                     {
@@ -124,7 +124,7 @@ namespace SaveManager
                 foreach (string field in new[] { "runTime", "trapRarity", "lootRarity" })
                 {
                     // Integer and float both pass, so runTime 120 and 120.5 are accepted alike.
-                    if (garbageCan[field].Type != JTokenType.Integer && garbageCan[field].Type != JTokenType.Float)
+                    if (save[field].Type != JTokenType.Integer && save[field].Type != JTokenType.Float)
                     {
                         error = "字段 " + field + " 类型错误（期望数值）";
                         return false;
@@ -133,11 +133,11 @@ namespace SaveManager
 
                 // Only items and limbs have their elements checked; the casts cannot fail because
                 // both were proven to be arrays.
-                foreach (JToken item in (JArray)garbageCan["items"])
+                foreach (JToken item in (JArray)save["items"])
                 {
                     if (item.Type != JTokenType.Object) { error = "items 包含非对象元素"; return false; }
                 }
-                foreach (JToken limb in (JArray)garbageCan["limbs"])
+                foreach (JToken limb in (JArray)save["limbs"])
                 {
                     if (limb.Type != JTokenType.Object) { error = "limbs 包含非对象元素"; return false; }
                 }
