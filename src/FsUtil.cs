@@ -15,7 +15,7 @@ namespace SaveManager
 {
     internal static class FsUtil
     {
-        #region 构件① FsUtil  文件 / 目录的安全复制、替换与读写
+        #region FsUtil  文件 / 目录的安全复制、替换与读写
 
         /// <summary>
         /// Keeping the temporary name beside path keeps later File.Replace and Move calls within

@@ -11,7 +11,7 @@ namespace SaveManager
 {
     internal static class Icons
     {
-        #region 构件④ 图标  程序化像素图标（无需图片资源，24×24 网格）
+        #region 图标  程序化像素图标（无需图片资源，24×24 网格）
 
         // 采用布尔网格逐格绘制（而非着色器描线），线宽恒定且像素边缘硬朗。
 
@@ -23,8 +23,7 @@ namespace SaveManager
         public static Sprite Exit() { return _exit != null ? _exit : (_exit = BuildExit()); }
 
         /// <summary>
-        /// This is the grid size for NewGrid, BuildFloppy and the three-argument ToSprite; Rect
-        /// hard-codes its last index as 23.
+        /// This is the grid size for NewGrid, BuildFloppy, Rect and the three-argument ToSprite.
         /// </summary>
         private const int N = 24;
         private const float RingIn = 9.4f, RingOut = 10.6f;   // 圆环：内外半径（像素中心离圆心的距离）
@@ -37,7 +36,7 @@ namespace SaveManager
         private static bool[,] NewGrid()
         {
             var g = new bool[N, N];
-            float cc = 11.5f;
+            float cc = (N - 1) / 2f;
             for (int y = 0; y < N; y++)
                 for (int x = 0; x < N; x++)
                 {
@@ -119,8 +118,8 @@ namespace SaveManager
 
         private static void Rect(bool[,] g, int x0, int y0, int x1, int y1, bool on)
         {
-            for (int y = Mathf.Max(0, y0); y <= Mathf.Min(23, y1); y++)
-                for (int x = Mathf.Max(0, x0); x <= Mathf.Min(23, x1); x++)
+            for (int y = Mathf.Max(0, y0); y <= Mathf.Min(N - 1, y1); y++)
+                for (int x = Mathf.Max(0, x0); x <= Mathf.Min(N - 1, x1); x++)
                     g[x, y] = on;
         }
 

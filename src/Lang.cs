@@ -14,7 +14,7 @@ namespace SaveManager
 {
     internal static class Lang
     {
-        #region 构件③ Lang  SaveManager 自建多语言
+        #region Lang  SaveManager 自建多语言
 
         public static readonly string[] Names = { "简体中文", "繁體中文", "English", "日本語", "한국어", "Русский", "Deutsch", "Français", "Español", "Português" };
         public static readonly string[] Codes = { "zh", "zh-hant", "en", "ja", "ko", "ru", "de", "fr", "es", "pt" };
@@ -57,7 +57,7 @@ namespace SaveManager
             // the value is trimmed and lower-cased, so " ZH-Hant " becomes zh-hant and matches
             // Codes.
             get { try { string m = Plugin.CfgLang == null ? "auto" : (Plugin.CfgLang.Value ?? "auto");
-                    m = m.Trim().ToLowerInvariant(); return m.Length.Equals(0) ? "auto" : m; } catch { return "auto"; } }
+                    m = m.Trim().ToLowerInvariant(); return m.Length == 0 ? "auto" : m; } catch { return "auto"; } }
         }
         public static LangId Current
         {
@@ -112,8 +112,7 @@ namespace SaveManager
             // ② 游戏语言名（以游戏自身名称为准）
             try
             {
-                string n = locale;
-                if (n.Length > 0) { var fromName = FromName(n); if (fromName.HasValue) return fromName.Value; }
+                if (locale.Length > 0) { var fromName = FromName(locale); if (fromName.HasValue) return fromName.Value; }
             }
             catch { }
             // ③ Unity 系统语言

@@ -12,8 +12,8 @@ using System.Collections.Generic;
 namespace SaveManager
 {
     /// <summary>
-    /// 中文(繁) → 9 种语言。Fill 是运行时查表 T(中文原文) 的数据：每条 9 个值，
-    /// 顺序 = Loc.Names = { "中文(繁)", "English", "日本語", "한국어", "Русский",
+    /// 简体中文 → 9 种语言。Fill 是运行时查表 T(中文原文) 的数据：每条 9 个值，
+    /// 顺序 = Lang.Names 去掉简体中文 = { "中文(繁)", "English", "日本語", "한국어", "Русский",
     /// "Deutsch", "Français", "Español", "Português (Brasil)" }。
     /// 不翻：心语等无归属词 / 游戏路径 / 枚举内部名 / 版本 / 纯键名。
     /// Feeds Fill() only; every row keeps 9 values in the order above.

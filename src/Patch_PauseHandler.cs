@@ -146,7 +146,7 @@ namespace SaveManager
             Reposition(handler, positions);
             // Tooltips are rewritten only when a button was added or removed or the language
             // changed, not every frame.
-            if (changed || !(_tooltipLanguage == lang))
+            if (changed || _tooltipLanguage != lang)
             {
                 UpdateTooltip(_save, false);
                 UpdateTooltip(_quit, true);
@@ -478,7 +478,7 @@ namespace SaveManager
 
             // Example: anchor at 0° with a 36° step puts SAVE at 36° and QUIT at 61.92°, 0.72 of a
             // step past SAVE.
-            angle += stepDeg * (slot == 0 ? 1f : 1.72f);
+            angle += stepDeg * (slot == 0 ? 1f : 1f + PairTightness);
 
             var corner = OnRing(radius, angle);
             // Up to 12 further tries, each 0.55 step further round the ring: with a 36° step the
@@ -526,7 +526,7 @@ namespace SaveManager
             float radius = Mathf.Max(center.rect.width, center.rect.height) * 0.5f + side * 0.5f + 24f;
             float stepDeg = RingSpacing(handler.buttons, self, fallback: 36f);
             // With a 36° step, SAVE starts at 144° and QUIT at 118.08°.
-            float angle = 180f - stepDeg * (slot == 0 ? 1f : 1.72f);
+            float angle = 180f - stepDeg * (slot == 0 ? 1f : 1f + PairTightness);
             // Move around the circle until free.
             var position = centerPosition + OnRing(radius, angle);
             // Unlike Place, step starts at 0, so up to 13 moves of 0.55 step are tried, and BusyAt

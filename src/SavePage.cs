@@ -672,8 +672,6 @@ internal static class SavePage
     /// </summary>
     private static void BuildSlotRow(SlotMeta m, float w, ref float y)
     {
-        // 闭包捕获每行自己的元数据，避免循环闭包把索引指向最后一行。
-        var slotMeta = m;
         // The prefix is a checkbox in batch mode, an arrow on the selected slot, or an em space
         // that keeps names aligned.
         string mark = _batchMode ? (_batchSel.Contains(m.name) ? "☑ " : "☐ ") : (m.name == _selected ? "▶ " : "\u2003");
@@ -685,12 +683,12 @@ internal static class SavePage
         RRow(string.Format(Lang.T("{0}{1}\u2003底层 {2} · {3} · {4}件 · {5}"), mark, m.name, m.biome, m.DurationText(), m.itemCount, mode), ref y, w, () => {
             if (_batchMode)
             {
-                if (_batchSel.Contains(slotMeta.name)) _batchSel.Remove(slotMeta.name); else _batchSel.Add(slotMeta.name);
+                if (_batchSel.Contains(m.name)) _batchSel.Remove(m.name); else _batchSel.Add(m.name);
                 _confirmBatch = false;
             }
             else
             {
-                _selected = slotMeta.name;
+                _selected = m.name;
                 _confirmDelete = null;
             }
             Rebuild();
@@ -767,9 +765,9 @@ internal static class SavePage
         // The auto entry also matches "auto follow", so typing "fol" finds it.
         if (LangHit(q, "auto", Lang.T("跟随游戏") + " auto follow"))
             AddLangRow("auto", Lang.T("跟随游戏"), ref y);
-        // Reads the first ten entries of Lang.Codes and Lang.Names, with Lang.SearchKey adding
+        // Reads all Lang.Count entries of Lang.Codes and Lang.Names, with Lang.SearchKey adding
         // extra text to match for each.
-        for (int i = 0; i < 10; i++)
+        for (int i = 0; i < Lang.Count; i++)
             if (LangHit(q, Lang.Codes[i], Lang.Names[i] + " " + Lang.SearchKey(i)))
                 AddLangRow(Lang.Codes[i], Lang.Names[i], ref y);
         // If no row was added y has not moved, so a single note row reports no match.
