@@ -56,20 +56,15 @@ namespace SaveManager
                     pre.loadButton.interactable = false;
                     return;
                 }
-                int character = hdr.character;
-                int biome = hdr.biome;
-                float runTime = hdr.runTime;
-                bool dead = hdr.dead;
-
-                SetSavedCharacter(pre, character);
-                SetIcon(pre, biome);
-                SetTimeText(pre, runTime, dead);
+                SetSavedCharacter(pre, hdr.character);
+                SetIcon(pre, hdr.biome);
+                SetTimeText(pre, hdr.runTime, hdr.dead);
                 PendingSlot = meta.name;
                 // 死亡角色则沿用原版 interactable=!isDead
-                pre.loadButton.interactable = !dead;
+                pre.loadButton.interactable = !hdr.dead;
                 Log.Info("继续冒险 → 上次存档槽：" + meta.name
-                         + "（角色 " + character + "，底层 " + biome
-                         + (dead ? "，已死亡→置灰" : "") + "）");
+                         + "（角色 " + hdr.character + "，底层 " + hdr.biome
+                         + (hdr.dead ? "，已死亡→置灰" : "") + "）");
             }
             catch (Exception ex)
             {

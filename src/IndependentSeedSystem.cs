@@ -267,7 +267,7 @@ namespace SaveManager
         private static bool HasHarmonyPrefixOwner(MethodInfo method, string owner)
         {
             // Any failure while reading patch info counts as not patched.
-            try { var i = HarmonyLib.Harmony.GetPatchInfo(method); return i?.Prefixes?.Any(p => p.owner == owner) == true; }
+            try { var i = Harmony.GetPatchInfo(method); return i?.Prefixes?.Any(p => p.owner == owner) == true; }
             catch { return false; }
         }
 
@@ -363,7 +363,7 @@ namespace SaveManager
                     RestorePersisted(parsed, raw);
                 }
             }
-            else { _baseSeed = parsed; _input = raw.Length == 0 ? _baseSeed.ToString(CultureInfo.InvariantCulture) : raw; _seeded = true; _restoreForNextStart = false; _externalSeedPending = true; }
+            else { _baseSeed = parsed; _input = raw; _seeded = true; _restoreForNextStart = false; _externalSeedPending = true; }
         }
 
         internal static bool ReportSeed(out string provider, out string input, out int value)
@@ -440,7 +440,7 @@ namespace SaveManager
             int stage = w == null ? 0 : w.totalTraveled;
             // Each stage shifts the seed by a fixed multiple computed in 64 bits and then
             // truncated; base 10 stays 10 at stage 0 and becomes 265443586 at stage 1.
-            long mixed = (long)_baseSeed + (long)stage * 265443576L;
+            long mixed = _baseSeed + stage * 265443576L;
             int seed = unchecked((int)mixed);
             return seed == 0 ? 1 : seed;
         }
@@ -520,7 +520,7 @@ namespace SaveManager
                 x ^= x >> 16;
                 x *= 0x7feb352d;
                 x ^= x >> 15;
-                x *= unchecked((int)0x846ca68b);
+                x *= (int)0x846ca68b;
                 x ^= x >> 16;
                 return x;
             }

@@ -40,8 +40,7 @@ namespace SaveManager
             meta = new SlotMeta();
             try
             {
-                byte[] bytes = FsUtil.ReadFile(savePath);
-                return ReadBytes(bytes, out h, out meta);
+                return ReadBytes(FsUtil.ReadFile(savePath), out h, out meta);
             }
             catch (Exception e) { Log.Warn("解析存档失败（" + savePath + "）：" + e.Message); return false; }
         }
@@ -53,8 +52,7 @@ namespace SaveManager
             meta = new SlotMeta();
             try
             {
-                string json = SaveSystem.Unzip(bytes);
-                var o = JObject.Parse(json);
+                var o = JObject.Parse(SaveSystem.Unzip(bytes));
                 h.character = I(o, "character", 0);
                 // Clamped so a stored 0 or negative biome, for example -3, becomes 1.
                 h.biome = Math.Max(1, I(o, "biome", 1));
